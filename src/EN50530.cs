@@ -240,7 +240,7 @@ namespace telriVik.SAS
             _impp_stc = _pmp / _vmp;
             _isc_stc = _impp_stc / _ffi;
             _isc = _isc_stc * (_irradiance / _Gstc) * (1 + _alpha * (_ptv - _Tstc));
-            NotifyPropertyChanged("Voc");
+            NotifyPropertyChanged("Isc");
         }
 
         #region Events

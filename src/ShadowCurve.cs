@@ -48,8 +48,8 @@ namespace telriVik.SAS
         public double[] Currents => Plots.Cast<double>().Where((x, i) => (i % 2) != 0).ToArray();
 
         /// <summary>
-        /// Adds the other curve's column 0 (voltages) to this curve's currents. Both curves need at
-        /// least as many rows as this one.
+        /// Adds the other curve's currents to this curve's currents, point by point. Both curves need
+        /// at least as many rows as this one.
         /// </summary>
         public void Parallel(ShadowCurve curve)
         {
@@ -57,7 +57,7 @@ namespace telriVik.SAS
             Imp += curve.Imp;
             for (int i = 0; i < Plots.Length / 2; i++)
             {
-                Plots[i, 1] += curve.Plots[i, 0];
+                Plots[i, 1] += curve.Plots[i, 1];
             }
         }
 
@@ -75,8 +75,8 @@ namespace telriVik.SAS
         }
 
         /// <summary>
-        /// Adds the other curve's column 1 (currents) to this curve's voltages, point by point,
-        /// with no interpolation.
+        /// Adds the other curve's voltages to this curve's voltages, point by point, with no
+        /// interpolation.
         /// </summary>
         public void Serial(ShadowCurve curve)
         {
@@ -84,7 +84,7 @@ namespace telriVik.SAS
             Vmp += curve.Vmp;
             for (int i = 0; i < Plots.Length / 2; i++)
             {
-                Plots[i, 0] += curve.Plots[i, 1];
+                Plots[i, 0] += curve.Plots[i, 0];
             }
         }
 
