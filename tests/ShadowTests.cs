@@ -25,14 +25,17 @@ namespace telriVik.SAS.Tests
         [Fact]
         public void ParallelAddsCurrentsAndSerialAddsVoltages()
         {
-            var parallel = Model().GenShadowCurve(new double[,] { { 1000 } });
-            parallel.Parallel(Model().GenShadowCurve(new double[,] { { 1000 } }));
+            var grid = new double[,] { { 1000 } };
+            var other = Model().GenShadowCurve(grid);
+
+            var parallel = Model().GenShadowCurve(grid);
+            parallel.Parallel(other);
             Assert.Equal(18, parallel.Isc, 9);
             Assert.Equal(18, parallel.Plots[0, 1], 9);
             Assert.Equal(0, parallel.Plots[511, 1]);
 
-            var serial = Model().GenShadowCurve(new double[,] { { 1000 } });
-            serial.Serial(Model().GenShadowCurve(new double[,] { { 1000 } }));
+            var serial = Model().GenShadowCurve(grid);
+            serial.Serial(other);
             Assert.Equal(75, serial.Voc, 9);
             Assert.Equal(0, serial.Plots[0, 0]);
             Assert.Equal(75, serial.Plots[511, 0], 9);
