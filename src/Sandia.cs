@@ -286,9 +286,9 @@ namespace telriVik.SAS
 
             ratioV = recover[0];
             ratioI = recover[1];
-            // These go through the validating setters, so each raises a notification and
-            // overwrites the stored value. Vmp is replaced by its scaled value, so a second call
-            // scales from the result of the first.
+            // These go through the validating setters, so each raises a notification. Vmp and Imp
+            // keep the rated values; their scaled values stay local, so a second call scales
+            // from the same inputs.
             Imp = Pmp / Vmp;
             Voc = Vmp / (Math.Sqrt(FillFacor)) / ratioV;
             Isc = Imp / (Math.Sqrt(FillFacor)) / ratioI;
@@ -296,22 +296,22 @@ namespace telriVik.SAS
             // Voltages scale by ln(G)/ln(1000) and the temperature factor; at 500 W/m² the log
             // ratio is 0.8997. An irradiance of 1 makes it 0, and lower values make it negative or
             // −∞.
-            Vmp = Vmp * (Math.Log(Irradiance, Math.E) / Math.Log(IrrRef, Math.E))
+            double vmp = Vmp * (Math.Log(Irradiance, Math.E) / Math.Log(IrrRef, Math.E))
                 * (1 + Beta / 100 * (Temperature - TcRef));
             Voc = Voc * (Math.Log(Irradiance, Math.E) / Math.Log(IrrRef, Math.E))
                 * (1 + Beta / 100 * (Temperature - TcRef));
 
             // Dividing by the same log ratio keeps Vmp·Imp proportional to G/1000 times the
             // temperature factor.
-            Imp = Imp * (Irradiance / IrrRef) / (Math.Log(Irradiance, Math.E) / Math.Log(IrrRef, Math.E));
+            double imp = Imp * (Irradiance / IrrRef) / (Math.Log(Irradiance, Math.E) / Math.Log(IrrRef, Math.E));
             Isc = Isc * (Irradiance / IrrRef) / (Math.Log(Irradiance, Math.E) / Math.Log(IrrRef, Math.E));
 
             // C2 and C1 make C1·exp(V/(C2·Voc)) equal 1 − Imp/Isc at Vmp and exactly 1 at Voc, so
             // the current at Voc is Isc·C1. Example: Vmp/Voc 0.8 and Imp/Isc 0.9 give C2 ≈ 0.0869
             // and C1 ≈ 1e-5. Imp must stay below Isc for the logarithm to be finite.
-            _c2 = (Vmp / Voc - 1) / Math.Log(1 - Imp / Isc, Math.E);
+            _c2 = (vmp / Voc - 1) / Math.Log(1 - imp / Isc, Math.E);
             NotifyPropertyChanged("C2");
-            _c1 = (1 - Imp / Isc) * Math.Exp(-Vmp / (C2 * Voc));
+            _c1 = (1 - imp / Isc) * Math.Exp(-vmp / (C2 * Voc));
             NotifyPropertyChanged("C1");
 
             _plots = new double[points, 2];

@@ -24,6 +24,11 @@ namespace telriVik.SAS.Tests
             Assert.Equal(-0.5, sandia.Beta);
             // 800/1000 irradiance and 1 − 0.005·(60 − 50) temperature factor.
             Assert.Equal(250 * 0.8 * 0.95, Curves.MaxPower(sandia.Plots), 0);
+
+            // A second curve on the same instance scales from the same rated Vmp.
+            double voc = sandia.Plots[100, 0];
+            sandia.GenIVCurve(101);
+            Assert.Equal(voc, sandia.Plots[100, 0], 3);
         }
 
         [Fact]
