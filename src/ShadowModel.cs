@@ -58,8 +58,7 @@ namespace telriVik.SAS
 
             //циклом формируем кривую в 512 точек для каждого различного значения облучения в исходном массиве
             List<ShadowCurve> _curvesMinimums = new List<ShadowCurve>();
-            // One base curve is built per distinct irradiance value. An irradiance of 1 gives
-            // log(1) = 0, which zeroes Voc and divides the currents by zero.
+            // One base curve is built per distinct irradiance value.
             foreach (var cur in array.Cast<double>().Distinct().ToArray())
             {
                 _curvesMinimums.Add(GenCurve(cur));
@@ -285,6 +284,9 @@ namespace telriVik.SAS
             //для каждого значения облучения строим точки кривой в 512 значений напряжения от 0 до Voc
 
             //Формируем результирующий массив в размере [512][2], первый столбец напряжение, второй ток
+            // At 1 W/m² or below the log scaling is zero or negative, so the module gives no power.
+            if (irradiance <= 1)
+                return new ShadowCurve(irradiance) { Plots = new double[512, 2] };
             ShadowCurve res = new ShadowCurve(irradiance)
             {
                 Vmp = Vmp * (Math.Log(irradiance, Math.E) / Math.Log(IrrRef, Math.E)) * (1.0 + Beta / 100.0 * (Tc - TcRef)),

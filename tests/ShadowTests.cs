@@ -20,6 +20,12 @@ namespace telriVik.SAS.Tests
             Assert.Equal(18, curve.Isc, 9);
             Assert.Equal(18, curve.Plots[0, 1], 9);
             Assert.Equal(112.5, curve.Plots[511, 0], 9);
+
+            // Modules at 1 W/m² or below give no power and leave the others' curve as it is.
+            var dark = Model().GenShadowCurve(new double[,] { { 1000, 0 }, { 0.5, 0.5 } });
+            Assert.Equal(37.5, dark.Voc, 9);
+            Assert.Equal(9, dark.Plots[0, 1], 9);
+            Assert.Equal(37.5, dark.Plots[511, 0], 9);
         }
 
         [Fact]
