@@ -59,10 +59,9 @@ namespace telriVik.SAS
             {
                 if (_pmp != value)
                 {
+                    // Validated before it is stored, so a rejected value leaves the field as it was.
+                    ValidateProperty(value, "Pmp");
                     _pmp = value;
-                    // The field is stored before validation, so a rejected value stays in place
-                    // while InvalidOperationException propagates, and no notification is raised.
-                    ValidateProperty(Pmp, "Pmp");
                     NotifyPropertyChanged("Pmp");
                 }
             }
