@@ -74,9 +74,8 @@ namespace telriVik.SAS
         public LinearInterpolation(double[] _x, double[] _y)
             : base(_x, _y)
         {
-            // When base validation fails, X is null and this line throws NullReferenceException
-            // before the length check.
-            len = X.Length;
+            // When base validation fails, X is null and len is 0, so the check below throws.
+            len = X == null ? 0 : X.Length;
 
             if (len > 1)
             {

@@ -29,8 +29,8 @@ namespace telriVik.SAS
             {
                 for (int j = 0; j < _x.Length - 1; j++)
                 {
-                    // A value outside [x0, xLast) stays 0 in the result.
-                    if (_xs[i] >= _x[j] && _xs[i] < _x[j + 1])
+                    // A value outside [x0, xLast] stays 0 in the result.
+                    if (_xs[i] >= _x[j] && _xs[i] <= _x[j + 1])
                     {
                         _ys[i] = _y[j] + (_xs[i] - _x[j]) * _scope[j];
                         break;
