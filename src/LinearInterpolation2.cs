@@ -7,7 +7,7 @@ namespace telriVik.SAS
     {
         private double[] _x;
         private double[] _y;
-        private double[] _scope;
+        private double[] _slopes;
         private double[] _xs;
         private double[] _ys;
 
@@ -15,10 +15,10 @@ namespace telriVik.SAS
         {
             _x = x;
             _y = y;
-            _scope = new double[_x.Length - 1];
+            _slopes = new double[_x.Length - 1];
             for (int i = 0; i < _x.Length - 1; i++)
             {
-                _scope[i] = (_y[i + 1] - _y[i]) / (_x[i + 1] - _x[i]);
+                _slopes[i] = (_y[i + 1] - _y[i]) / (_x[i + 1] - _x[i]);
             }
         }
         public double[] Interpolate(double[] xs)
@@ -32,7 +32,7 @@ namespace telriVik.SAS
                     // A value outside [x0, xLast] stays 0 in the result.
                     if (_xs[i] >= _x[j] && _xs[i] <= _x[j + 1])
                     {
-                        _ys[i] = _y[j] + (_xs[i] - _x[j]) * _scope[j];
+                        _ys[i] = _y[j] + (_xs[i] - _x[j]) * _slopes[j];
                         break;
                     }
                 }
