@@ -282,10 +282,10 @@ namespace telriVik.SAS
         /// </summary>
         public double[,] GenIVCurve(int points)
         {
-            double[] recover = FindInitialAssumptionsMaxPowerPoint(FillFacor);
+            double[] ratios = FindInitialAssumptionsMaxPowerPoint(FillFacor);
 
-            ratioV = recover[0];
-            ratioI = recover[1];
+            ratioV = ratios[0];
+            ratioI = ratios[1];
             // These go through the validating setters, so each raises a notification. Vmp and Imp
             // keep the rated values; their scaled values stay local, so a second call scales
             // from the same inputs.
@@ -316,11 +316,11 @@ namespace telriVik.SAS
 
             _plots = new double[points, 2];
 
-            // _vMin holds the current at the smallest positive voltage, which evaluates to Isc.
-            double _iMin = double.Epsilon;
-            double _vMin = Isc * (1 - C1 * (Math.Exp(_iMin / (C2 * Voc)) - 1));
+            // _iAtVMin is the current at the smallest positive voltage, which evaluates to Isc.
+            double _vMin = double.Epsilon;
+            double _iAtVMin = Isc * (1 - C1 * (Math.Exp(_vMin / (C2 * Voc)) - 1));
             _plots[0, 0] = 0;
-            _plots[0, 1] = _vMin;
+            _plots[0, 1] = _iAtVMin;
 
             for (int i = 1; i <= points - 1; i++)
             {
@@ -403,25 +403,25 @@ namespace telriVik.SAS
             _plots = new double[number, 2];
 
             _plots[0, 0] = 0;
-            // Row 0 is set directly because q = 0 would make i/v equal 0/0; its current is Isc
-            // without irradiance scaling.
+            // Row 0 is set directly because vRef = 0 would make power/v equal 0/0; its current is
+            // Isc without irradiance scaling.
             _plots[0, 1] = Isc;
 
-            double v, i, q, n;
+            double v, power, vRef, iRef;
 
             for (int j = 1; j <= number - 1; j++)
             {
-                q = Voc / (number - 1) * j;
-                n = Isc * (1 - C1 * (Math.Exp(q / (C2 * Voc)) - 1));
+                vRef = Voc / (number - 1) * j;
+                iRef = Isc * (1 - C1 * (Math.Exp(vRef / (C2 * Voc)) - 1));
 
-                // Worked through, the stored current equals n·(G/1000)/(ln G/ln 1000), so at 1000
-                // W/m² currents are unscaled and temperature moves only the voltage.
-                v = q * (Math.Log(Irradiance, Math.E) / Math.Log(IrrRef, Math.E)) *
+                // Worked through, the stored current equals iRef·(G/1000)/(ln G/ln 1000), so at
+                // 1000 W/m² currents are unscaled and temperature moves only the voltage.
+                v = vRef * (Math.Log(Irradiance, Math.E) / Math.Log(IrrRef, Math.E)) *
                     (1 + Beta / 100 * (Temperature - TcRef));
-                i = (q * n) * (Irradiance / IrrRef) * (1 + Beta / 100 * (Temperature - TcRef));
+                power = (vRef * iRef) * (Irradiance / IrrRef) * (1 + Beta / 100 * (Temperature - TcRef));
 
                 _plots[j, 0] = v;
-                _plots[j, 1] = i / v;
+                _plots[j, 1] = power / v;
             }
             // Same index as in GenIVCurve: the last row's current is forced to 0.
             _plots[_plots.Length / 2 - 1, 1] = 0;
