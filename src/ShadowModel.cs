@@ -53,83 +53,83 @@ namespace telriVik.SAS
             int columns = pvArray.GetUpperBound(1) - pvArray.GetLowerBound(1) + 1;
             int rows = pvArray.GetUpperBound(0) - pvArray.GetLowerBound(0) + 1;
             ShadowCurve pvArrayModule = null;
-            ShadowCurve ass = new ShadowCurve();
+            ShadowCurve groupCurve = new ShadowCurve();
             ShadowCurve res = null;
 
             //циклом формируем кривую в 512 точек для каждого различного значения облучения в исходном массиве
-            List<ShadowCurve> _curvesMinimums = new List<ShadowCurve>();
+            List<ShadowCurve> _baseCurves = new List<ShadowCurve>();
             // One base curve is built per distinct irradiance value.
-            foreach (var cur in array.Cast<double>().Distinct().ToArray())
+            foreach (var irr in array.Cast<double>().Distinct().ToArray())
             {
-                _curvesMinimums.Add(GenCurve(cur));
+                _baseCurves.Add(GenCurve(irr));
             }
 
             for (int i = 0; i < rows; i++)
             {
-                double[] assRow = new double[columns];
+                double[] rowIrradiances = new double[columns];
                 // Copies row i as raw bytes: the byte offset is i * columns * 8.
-                Buffer.BlockCopy(array, i * columns * sizeof(double), assRow, 0, columns * sizeof(double)); //формируем массив их строки массива исходных данных
+                Buffer.BlockCopy(array, i * columns * sizeof(double), rowIrradiances, 0, columns * sizeof(double)); //формируем массив их строки массива исходных данных
 
                 // Equal-irradiance modules in a row share one curve. Descending order makes the
                 // brightest group seed the series sum.
-                foreach (var curs in assRow
-                    .GroupBy(cur => cur)
-                    .OrderByDescending(curGroup => curGroup.Key) 
-                    .Select(curGroup => new { Irr = curGroup.Key, Number = curGroup.Count() }))
+                foreach (var group in rowIrradiances
+                    .GroupBy(irr => irr)
+                    .OrderByDescending(irrGroup => irrGroup.Key) 
+                    .Select(irrGroup => new { Irr = irrGroup.Key, Number = irrGroup.Count() }))
                 {
                     // Single() matches on an exact double, which works because every key comes
                     // from the same array values.
-                    ShadowCurve cM = _curvesMinimums.Single(c => c.Irradiance == curs.Irr);
-                    ass = new ShadowCurve(curs.Irr)
+                    ShadowCurve baseCurve = _baseCurves.Single(c => c.Irradiance == group.Irr);
+                    groupCurve = new ShadowCurve(group.Irr)
                     {
-                        Isc = cM.Isc,
-                        Imp = cM.Imp,
-                        Plots = (double[,])cM.Plots.Clone()
+                        Isc = baseCurve.Isc,
+                        Imp = baseCurve.Imp,
+                        Plots = (double[,])baseCurve.Plots.Clone()
                     };
 
                     // A group with Number == 1 keeps the base voltages. Otherwise each voltage
                     // point is multiplied by the group size, e.g. 3 modules at 10 V give 30 V.
-                    if (curs.Number == 1)
+                    if (group.Number == 1)
                     {
-                        ass.Voc = cM.Voc;
-                        ass.Vmp = cM.Vmp;
+                        groupCurve.Voc = baseCurve.Voc;
+                        groupCurve.Vmp = baseCurve.Vmp;
                     }
-                    else if (curs.Number > 1)
+                    else if (group.Number > 1)
                     {
                         //если модулей массиве 2 и более
-                        ass.Voc = cM.Voc * curs.Number;
-                        ass.Vmp = cM.Vmp * curs.Number;
+                        groupCurve.Voc = baseCurve.Voc * group.Number;
+                        groupCurve.Vmp = baseCurve.Vmp * group.Number;
 
-                        for (int j = 0; j < ass.Plots.Length / 2; j++)
+                        for (int j = 0; j < groupCurve.Plots.Length / 2; j++)
                         {
-                            ass.Plots[j, 0] = cM.Plots[j, 0] * curs.Number;
+                            groupCurve.Plots[j, 0] = baseCurve.Plots[j, 0] * group.Number;
                         }
                     }
 
                     if (res == null)
-                        res = new ShadowCurve(ass.Irradiance)
+                        res = new ShadowCurve(groupCurve.Irradiance)
                         {
-                            Voc = ass.Voc,
-                            Vmp = ass.Vmp,
-                            Isc = ass.Isc,
-                            Imp = ass.Imp,
-                            Plots = (double[,])ass.Plots.Clone()
+                            Voc = groupCurve.Voc,
+                            Vmp = groupCurve.Vmp,
+                            Isc = groupCurve.Isc,
+                            Imp = groupCurve.Imp,
+                            Plots = (double[,])groupCurve.Plots.Clone()
                         };
                     else
                     {
                         //группируем по серии и интерполируем
-                        if (res.Plots[0, 1] < ass.Plots[0, 1]) //если цикл начинается с Iscmin - то группа должна начинаться с Iscmax, делаем проверку
+                        if (res.Plots[0, 1] < groupCurve.Plots[0, 1]) //если цикл начинается с Iscmin - то группа должна начинаться с Iscmax, делаем проверку
                         {
                             ShadowCurve tmp = res;
-                            res = new ShadowCurve(ass.Irradiance)
+                            res = new ShadowCurve(groupCurve.Irradiance)
                             {
-                                Voc = ass.Voc,
-                                Vmp = ass.Vmp,
-                                Isc = ass.Isc,
-                                Imp = ass.Imp,
-                                Plots = (double[,])ass.Plots.Clone()
+                                Voc = groupCurve.Voc,
+                                Vmp = groupCurve.Vmp,
+                                Isc = groupCurve.Isc,
+                                Imp = groupCurve.Imp,
+                                Plots = (double[,])groupCurve.Plots.Clone()
                             };
-                            ass = new ShadowCurve(tmp.Irradiance)
+                            groupCurve = new ShadowCurve(tmp.Irradiance)
                             { Voc = tmp.Voc, Vmp = tmp.Vmp, Isc = tmp.Isc, Imp = tmp.Imp, Plots = (double[,])tmp.Plots.Clone() };
 
                         }
@@ -137,14 +137,14 @@ namespace telriVik.SAS
                         // interpolation. A current outside the other curve's range interpolates to
                         // 0.
                         double[] plotsYres = LinearInterpolation(
-                            ass.Currents.Reverse().ToArray(), 
-                            ass.Voltages.Reverse().ToArray(), 
+                            groupCurve.Currents.Reverse().ToArray(), 
+                            groupCurve.Voltages.Reverse().ToArray(), 
                             res.Currents.Reverse().ToArray());
 
                         // In series, voltages add at equal current. Isc and Imp of res stay those
                         // of the seeding group.
-                        res.Voc += ass.Voc;
-                        res.Vmp += ass.Vmp;
+                        res.Voc += groupCurve.Voc;
+                        res.Vmp += groupCurve.Vmp;
 
                         for (int j = 0; j < res.Plots.Length / 2; j++)
                         {
@@ -168,7 +168,7 @@ namespace telriVik.SAS
                     // curve with the higher Voc becomes the base for the parallel sum.
                     if (pvArrayModule.Plots[511, 0] < res.Plots[511, 0])
                     {
-                        ass = pvArrayModule;
+                        ShadowCurve tmp = pvArrayModule;
                         pvArrayModule = new ShadowCurve(res.Irradiance)
                         {
                             Voc = res.Voc,
@@ -177,13 +177,13 @@ namespace telriVik.SAS
                             Imp = res.Imp,
                             Plots = (double[,])res.Plots.Clone()
                         };
-                        res = new ShadowCurve(ass.Irradiance)
+                        res = new ShadowCurve(tmp.Irradiance)
                         {
-                            Voc = ass.Voc,
-                            Vmp = ass.Vmp,
-                            Isc = ass.Isc,
-                            Imp = ass.Imp,
-                            Plots = (double[,])ass.Plots.Clone()
+                            Voc = tmp.Voc,
+                            Vmp = tmp.Vmp,
+                            Isc = tmp.Isc,
+                            Imp = tmp.Imp,
+                            Plots = (double[,])tmp.Plots.Clone()
                         };
                     }
 
